@@ -468,7 +468,7 @@ namespace AutopsyReport
             showOutgoingPoisonDoT = Config.Bind("LiveCombatLog", "ShowOutgoingPoisonDoT", true, "Log outgoing poison DoT ticks on enemies.");
             showOutgoingSpiritDoT = Config.Bind("LiveCombatLog", "ShowOutgoingSpiritDoT", true, "Log outgoing spirit DoT ticks on enemies.");
 
-            // Patches are applied after the config is bound. UnpatchSelf in OnDestroy uses the
+            // Patches are applied after the config is bound. UnpatchAll in OnDestroy uses the
             // same Harmony id.
             _harmony.PatchAll();
             Log.LogInfo(PluginName + " v" + PluginVersion + " loaded!");
@@ -480,7 +480,7 @@ namespace AutopsyReport
 
         void OnDestroy()
         {
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
         }
 
         GameObject reportPanel;
