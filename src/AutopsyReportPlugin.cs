@@ -338,10 +338,10 @@ namespace AutopsyReport
                 // Clean up redundancy
                 if (!string.IsNullOrEmpty(variantType))
                 {
-                    // The tag is dropped when the internal name or prefab already says the same
+                    // The tag is dropped when the internal or shown name already says the same
                     // thing, so names do not end up doubled, such as an archer name followed by
                     // "(Archer)".
-                    string lowerName = (attacker.m_name + "_" + prefab).ToLower();
+                    string lowerName = (attacker.m_name + "_" + name).ToLower();
                     if (variantType == "Archer" && (lowerName.Contains("archer") || lowerName.Contains("bow")))
                     {
                         variantType = null;
