@@ -272,10 +272,8 @@ public class Skills
     {
         None,
         Swords,
-        Blocking,
         Bows,
-        Crossbows,
-        Run
+        Crossbows
     }
 
     public class SkillDef

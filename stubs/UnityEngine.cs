@@ -240,7 +240,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         Escape,
         F8,
         F9

@@ -54,6 +54,7 @@ public abstract class PluginHost : IDisposable
     public void Dispose()
     {
         made.ForEach(UnityEngine.Object.Destroy);
+        UnityEngine.Object.Destroy(GUIManager.CustomGUIFront);
         Player.m_localPlayer = null;
         Directory.Delete(ConfigFolder, true);
     }
