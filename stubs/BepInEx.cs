@@ -85,7 +85,7 @@ namespace BepInEx.Configuration
 {
     /// <summary>
     /// Settings kept as "[Section]" and "Key = Value" lines: a bound entry starts from the value
-    /// saved in the file, else from its default, and every Bind and Save writes the file anew.
+    /// saved in the file, else from its default, and every Bind, Save and set Value writes the file anew.
     /// </summary>
     public class ConfigFile
     {
@@ -112,7 +112,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            ConfigEntry<T> entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (m_saved.TryGetValue((section, key), out string saved)) entry.SetSerializedValue(saved);
             m_entries.Add(entry);
             Save();
@@ -159,20 +159,26 @@ namespace BepInEx.Configuration
 
     public class ConfigEntry<T> : ConfigEntryBase
     {
+        private readonly ConfigFile m_file;
         private T m_value;
 
-        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description) : base(section, key, description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description) : base(section, key, description)
         {
             Value = defaultValue;
+            m_file = file;
         }
 
         /// <summary>
-        /// A value outside the acceptable ones is clamped into a range or refused by a list.
+        /// A value outside the acceptable ones is clamped into a range or refused by a list; setting it writes the file.
         /// </summary>
         public T Value
         {
             get => m_value;
-            set => m_value = Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value, m_value);
+            set
+            {
+                m_value = Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value, m_value);
+                m_file?.Save();
+            }
         }
 
         public override string GetSerializedValue() => Convert.ToString(Value, CultureInfo.InvariantCulture);

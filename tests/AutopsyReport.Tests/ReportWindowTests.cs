@@ -79,6 +79,7 @@ public class ReportWindowTests : PluginHost
         Button autoSave = Button("Auto Save: OFF");
         autoSave.onClick.Invoke();
         Assert.True(autoSaveEnabled.Value);
+        Assert.Contains("AutoSave = True", File.ReadAllText(Path.Combine(ConfigFolder, "zenroVel.AutopsyReport.cfg")));
         Assert.Single(SavedReports());
         Frames(21);
         Assert.Equal(("Auto Save: ON", Color.green), (autoSave.GetComponentInChildren<Text>().text, autoSave.GetComponentInChildren<Text>().color));
