@@ -396,7 +396,7 @@ namespace AutopsyReport
             MonsterAI ai = attacker.GetBaseAI() as MonsterAI;
             // Follow state is checked two ways: the local AI follow target, and the follow name
             // stored in the network object, which holds a player name.
-            bool isFollowing = (ai != null && ai.GetFollowTarget() == Player.m_localPlayer.gameObject);
+            bool isFollowing = (ai != null && Player.m_localPlayer != null && ai.GetFollowTarget() == Player.m_localPlayer.gameObject);
 
             bool isFollowingByNetwork = false;
             ZNetView nview = attacker.GetComponent<ZNetView>();
@@ -409,10 +409,9 @@ namespace AutopsyReport
                 }
             }
 
-            // When this instance is not the server, or the server has at most one player, any
-            // tamed creature is attributed to the local player. This holds even without a follow
-            // match.
-            bool isSinglePlayer = (ZNet.instance != null && (!ZNet.instance.IsServer() || ZNet.instance.GetNrOfPlayers() <= 1));
+            // When this instance is the server and has at most one player, any tamed creature is
+            // attributed to the local player. This holds even without a follow match.
+            bool isSinglePlayer = (ZNet.instance != null && ZNet.instance.IsServer() && ZNet.instance.GetNrOfPlayers() <= 1);
 
             if (isFollowing || isFollowingByNetwork || isSinglePlayer)
             {
@@ -493,6 +492,8 @@ namespace AutopsyReport
         Text combatLogToggleText;
         Dropdown historyDropdown;
         Text hintText;
+        // The label each button had before its running feedback message replaced it.
+        Dictionary<Text, string> feedbackLabels = new Dictionary<Text, string>();
 
         void CreateUI()
         {
@@ -862,14 +863,16 @@ namespace AutopsyReport
         }
 
         /// <summary>
-        /// Shows a message on the button for 2 s, then restores the text captured at the start.
+        /// Shows a message on the button for 2 s, then restores the label it had before any
+        /// feedback, unless the label was changed meanwhile.
         /// </summary>
         IEnumerator ShowSavedFeedback(Text btnText, string msg = "<color=#00ff00>Saved!</color>")
         {
-            string originalText = btnText.text;
+            if (!feedbackLabels.ContainsKey(btnText)) feedbackLabels[btnText] = btnText.text;
             btnText.text = msg;
             yield return new WaitForSeconds(2f);
-            btnText.text = originalText;
+            if (btnText.text == msg) btnText.text = feedbackLabels[btnText];
+            feedbackLabels.Remove(btnText);
         }
 
         /// <summary>

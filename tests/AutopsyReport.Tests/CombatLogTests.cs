@@ -80,6 +80,9 @@ public class CombatLogTests : PluginHost
         deer.Damage(Blunt(wolf, 12f));
         deer.Damage(Blunt(stray, 12f));
         Assert.Equal(("Wolf", "Deer"), (Assert.Single(Log).sourceName, Log[0].entityName));
+        ZNet.instance.m_isServer = false;
+        deer.Damage(Blunt(stray, 12f));
+        Assert.Single(Log);
 
         stray.gameObject.AddComponent<ZNetView>().m_zdo = new ZDO { m_strings = { [ZDOVars.s_follow] = "Ragnar" } };
         deer.Damage(Blunt(stray, 12f));
@@ -102,6 +105,9 @@ public class CombatLogTests : PluginHost
         deer.Damage(Blunt(wolf, 12f));
         Assert.Equal("Wolf", Assert.Single(Log).sourceName);
 
+        wolf.gameObject.AddComponent<MonsterAI>();
+        Player.m_localPlayer = null;
+        deer.Damage(Blunt(wolf, 12f));
         ZNet.instance = null;
         Assert.False(IsPlayerMinionOrPet(wolf, out _));
     }

@@ -87,6 +87,14 @@ public class ReportWindowTests : PluginHost
         Assert.False(autoSaveEnabled.Value);
         Assert.Equal("Auto Save: OFF", autoSave.GetComponentInChildren<Text>().text);
         Assert.Single(SavedReports());
+
+        autoSave.onClick.Invoke();
+        autoSave.onClick.Invoke();
+        save.onClick.Invoke();
+        Frames(10);
+        save.onClick.Invoke();
+        Frames(21);
+        Assert.Equal(("Auto Save: OFF", "Save to File"), (autoSave.GetComponentInChildren<Text>().text, label.text));
     }
 
     [Fact]
