@@ -214,12 +214,11 @@ public static class PlayerDeathPatch
 
         foreach (var skill in __instance.GetSkills().GetSkillList())
         {
-            float preLevel = skill.m_level + skill.GetLevelPercentage();
-            // The stored value is the level before death and preLevel is the level after death,
-            // despite the names; a positive difference is the amount lost.
-            if (preDeathSkills.TryGetValue(skill.m_info.m_skill, out float postLevel))
+            float postLevel = skill.m_level + skill.GetLevelPercentage();
+            // A positive difference between the level before death and after it is the amount lost.
+            if (preDeathSkills.TryGetValue(skill.m_info.m_skill, out float preLevel))
             {
-                float drop = postLevel - preLevel;
+                float drop = preLevel - postLevel;
                 // The 0.001 threshold hides float noise when a skill did not really change.
                 if (drop > 0.001f)
                 {
