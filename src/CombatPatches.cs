@@ -660,7 +660,7 @@ public static class CharacterApplyDamagePatch
                 {
                     if (AutopsyReportPlugin.showOutgoingPoisonDoT.Value) matchedType = "Poison";
                 }
-                else if (hit.m_damage.m_spirit > 0f && AutopsyReportPlugin.playerSpiritTargets.TryGetValue(__instance, out float expireFever) && Time.time <= expireFever)
+                else if (hit.m_damage.m_spirit > 0f && AutopsyReportPlugin.playerSpiritTargets.TryGetValue(__instance, out float expireSpirit) && Time.time <= expireSpirit)
                 {
                     if (AutopsyReportPlugin.showOutgoingSpiritDoT.Value) matchedType = "Spirit";
                 }
