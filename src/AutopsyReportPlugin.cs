@@ -504,7 +504,7 @@ namespace AutopsyReport
                 parent: GUIManager.CustomGUIFront.transform,
                 anchorMin: new Vector2(0.5f, 0.5f),
                 anchorMax: new Vector2(0.5f, 0.5f),
-                position: new Vector2(0, -20),
+                position: DefaultReportPos,
                 width: 500,
                 height: 950
             );
@@ -736,7 +736,7 @@ namespace AutopsyReport
                 parent: reportPanel.transform,
                 anchorMin: new Vector2(0.5f, 1f),
                 anchorMax: new Vector2(0.5f, 1f),
-                position: new Vector2(130, -326),
+                position: DefaultHistoryPos,
                 width: 450,
                 height: 275
             );
