@@ -1283,7 +1283,7 @@ namespace AutopsyReport
                 borderTexture.Apply();
             }
 
-            Font mediumFont = (GUIManager.Instance != null && GUIManager.Instance.AveriaSerifBold != null) ? GUIManager.Instance.AveriaSerifBold : null;
+            Font boldFont = (GUIManager.Instance != null && GUIManager.Instance.AveriaSerifBold != null) ? GUIManager.Instance.AveriaSerifBold : null;
 
             if (titleStyle == null)
             {
@@ -1292,7 +1292,7 @@ namespace AutopsyReport
                 titleStyle.fontSize = 14;
                 titleStyle.fontStyle = FontStyle.Bold;
                 titleStyle.richText = true;
-                if (mediumFont != null) titleStyle.font = mediumFont;
+                if (boldFont != null) titleStyle.font = boldFont;
                 titleStyle.normal.textColor = new Color(1f, 0.8f, 0.4f, 1f);
             }
 
@@ -1301,7 +1301,7 @@ namespace AutopsyReport
                 textStyle = new GUIStyle(GUI.skin.label);
                 textStyle.alignment = TextAnchor.MiddleLeft;
                 textStyle.richText = true;
-                if (mediumFont != null) textStyle.font = mediumFont;
+                if (boldFont != null) textStyle.font = boldFont;
                 textStyle.normal.textColor = Color.white;
             }
 
